@@ -1,0 +1,9 @@
+namespace DORTEFEN.JSON
+{
+    internal class HIPGetSwitchControl
+    {
+        public bool Success { get; set; }
+
+        public HIPErrorResult Error { get; set; }
+    }
+}

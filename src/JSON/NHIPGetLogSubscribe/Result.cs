@@ -1,0 +1,7 @@
+namespace DORTEFEN.JSON.NHIPGetLogSubscribe
+{
+    internal class Result
+    {
+        public ulong Id { get; set; }
+    }
+}

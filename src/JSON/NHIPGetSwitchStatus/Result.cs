@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace DORTEFEN.JSON.NHIPGetSwitchStatus
+{
+    internal class Result
+    {
+        public List<Switch> Switches { get; set; }
+    }
+}
