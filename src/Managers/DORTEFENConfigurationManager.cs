@@ -10,6 +10,7 @@ using DORTEFEN.Entitites;
 using DORTEFEN.Plugin;
 using DORTEFEN.Resources;
 using DORTEFEN.Units;
+using TypeCategories = VideoOS.Platform.AccessControl.TypeCategories;
 
 namespace DORTEFEN.Managers
 {

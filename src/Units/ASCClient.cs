@@ -4,10 +4,10 @@ using DORTEFEN.Plugin;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Text;
-using VideoOS.Platform;
 using VideoOS.Platform.AccessControl.Plugin;
 
 namespace DORTEFEN.Units
@@ -111,6 +111,28 @@ namespace DORTEFEN.Units
             response.Close();
 
             return getUsers.Data;
+        }
+
+        /// <summary>
+        /// The user's avatar image, fetched with the session cookie; null when it cannot be had.
+        /// </summary>
+        internal Image GetUsersAvatar(string url, Guid id)
+        {
+            try
+            {
+                Connect();
+                HttpWebResponse response = this._webClient.Get(url, this._cookie);
+                var memory = new MemoryStream();
+                using (var stream = response.GetResponseStream())
+                    stream.CopyTo(memory);
+                response.Close();
+                return Image.FromStream(memory);
+            }
+            catch (Exception ex)
+            {
+                LogError($"Fail to load avatar of user {id}: {ex.Message}");
+                return null;
+            }
         }
 
         internal void Init()

@@ -1,4 +1,3 @@
-using VideoOS.Platform;
 using VideoOS.Platform.AccessControl;
 using VideoOS.Platform.AccessControl.Plugin;
 

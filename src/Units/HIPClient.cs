@@ -7,14 +7,14 @@ using VideoOS.Platform.AccessControl.Elements;
 using System.Net;
 using VideoOS.Platform.AccessControl;
 using DORTEFEN.JSON;
-using static DORTEFEN.JSON.NHIPGetLogPull;
+using DORTEFEN.JSON.NHIPGetLogPull;
+using NHIPGetLogPull = DORTEFEN.JSON.NHIPGetLogPull;
 using DORTEFEN.Common;
 using System.Timers;
 using Newtonsoft.Json.Linq;
 using Timer = System.Timers.Timer;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
-using VideoOS.Platform;
 using DORTEFEN.Plugin;
 using DORTEFEN.Resources;
 

@@ -1,0 +1,9 @@
+namespace DORTEFEN.JSON.NHIPGetLogPull
+{
+    /// <summary>
+    /// Parameters of one intercom log event.
+    /// </summary>
+    internal interface IParams
+    {
+    }
+}

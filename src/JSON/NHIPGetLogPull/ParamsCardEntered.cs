@@ -1,0 +1,7 @@
+namespace DORTEFEN.JSON.NHIPGetLogPull
+{
+    internal class ParamsCardEntered : EnteredEvent
+    {
+        public string Uid { get; set; }
+    }
+}

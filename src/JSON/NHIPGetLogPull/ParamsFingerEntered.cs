@@ -1,0 +1,6 @@
+namespace DORTEFEN.JSON.NHIPGetLogPull
+{
+    internal class ParamsFingerEntered : EnteredEvent
+    {
+    }
+}

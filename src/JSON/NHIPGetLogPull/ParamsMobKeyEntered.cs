@@ -1,0 +1,7 @@
+namespace DORTEFEN.JSON.NHIPGetLogPull
+{
+    internal class ParamsMobKeyEntered : EnteredEvent
+    {
+        public string AuthId { get; set; }
+    }
+}
