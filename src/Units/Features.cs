@@ -19,9 +19,9 @@ namespace DORTEFEN.Units
         {
             HipVersion.TryParse(versionString, out var version);
             Version = version;
-            // If parsing fails, version stays at its default. Version 2.31 itself still counts as
-            // the legacy API.
-            LegacySwitchApi = Version <= LegacySwitchVersion;
+            // If parsing fails, Version stays null and the legacy API is assumed. Version 2.31
+            // itself still counts as the legacy API.
+            LegacySwitchApi = Version == null || Version <= LegacySwitchVersion;
 
             // Variants without AP never support lockdown or hold. Other variants always support
             // lockdown, and support hold only on the newer switch API.
