@@ -62,10 +62,9 @@ namespace DORTEFEN.Managers
                 _ascServer = new ASCServer(configuration.ACServer.Id, configuration.ACServer.Name);
                 var acUnits = configuration.ACElements.OfType<ACUnit>().ToArray();
 
-                // The map receives its own server instance, separate from the one kept in
-                // _ascServer.
-                var server = new ASCServer(configuration.ACServer.Id, configuration.ACServer.Name);
-                _activeConfig.Add(server.Id, server);
+                // The map holds the same server instance as _ascServer, so the state the state
+                // manager sets on it is the one GetStates reads.
+                _activeConfig.Add(_ascServer.Id, _ascServer);
 
                 foreach (var unit in acUnits)
                 {

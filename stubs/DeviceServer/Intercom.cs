@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 class Intercom
 {
     const int ErrorNotSupported = 1, ErrorInvalidSid = 9, ErrorInvalidParameter = 12, ErrorProcessing = 14;
-    static readonly TimeSpan TriggerTime = TimeSpan.FromSeconds(5);
+    static readonly TimeSpan TriggerTime = TimeSpan.FromSeconds(3);
 
     /// <summary>What the intercom can log: the events of a door intercom and a few others.</summary>
     static readonly string[] EventNames =
