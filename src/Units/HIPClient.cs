@@ -173,6 +173,8 @@ namespace DORTEFEN.Units
         #region INIT
         internal void Init()
         {
+            // A client disposed at disconnect polls again once a later connect initialises it.
+            _disposing = false;
             try
             {
                 _client = new WebClient(_ipAddress, _port == 0 ? (ushort)443 : _port);

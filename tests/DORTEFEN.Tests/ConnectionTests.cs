@@ -109,6 +109,13 @@ namespace DORTEFEN.Tests
             Thread.Sleep(1500);
             Assert.Empty(events);
             Assert.False(((ISystem)system).ConnectionManager.IsConnected);
+
+            var doorStates = states.Count(s => s.OperationableInstanceId == "_D54-0001");
+            system.ConnectionManager.Connect();
+            DeviceServerFixture.Wait(() => states.Count(s => s.OperationableInstanceId == "_D54-0001") > doorStates);
+            _server.Raise(44301, "TamperSwitchActivated", new { state = "out" });
+            DeviceServerFixture.Wait(() => events.Any(e => e.EventTypeId == "Door.State.DoorAlarm:Normal"));
+            system.ConnectionManager.Disconnect();
         }
 
         [Fact]
