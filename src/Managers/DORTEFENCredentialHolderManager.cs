@@ -134,12 +134,14 @@ namespace DORTEFEN.Managers
                 var oldUser = _activeUsers.FirstOrDefault(x => x.Id == newUser.Id);
                 if (oldUser != null)
                 {
-                    // A changed user fires a change event with a fresh holder, but _activeUsers
-                    // keeps the old entry and the cache keeps the old holder. The same user
-                    // therefore compares unequal again on every refresh.
+                    // A changed user replaces the old entry in _activeUsers and its holder in the
+                    // cache, and fires a change event with the new holder.
                     if (!oldUser.Equals(newUser))
                     {
-                        updateList.Add(CreateHolder(newUser));
+                        var holder = CreateHolder(newUser);
+                        _activeUsers[_activeUsers.IndexOf(oldUser)] = newUser;
+                        _credentialCache[holder.Id] = holder;
+                        updateList.Add(holder);
                     }
                 }
                 else if (newUser.Company != null)
@@ -215,9 +217,10 @@ namespace DORTEFEN.Managers
         {
             logger.TraceCall();
 
-            // This stops the timer but does not wait for a refresh already running, and the cache
-            // is cleared without taking the lock.
+            // This stops the timer but does not wait for a refresh already running, and the users
+            // and the cache are cleared without taking the lock.
             _refreshTimer.Stop();
+            _activeUsers.Clear();
             _credentialCache.Clear();
         }
 
