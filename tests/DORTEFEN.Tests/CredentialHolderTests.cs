@@ -1,19 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using DORTEFEN.Plugin;
-using Newtonsoft.Json.Linq;
 using VideoOS.Platform.AccessControl.Plugin;
 using Xunit;
+using static DORTEFEN.Tests.DeviceServerFixture;
 
 namespace DORTEFEN.Tests
 {
     [Collection("DeviceServer")]
     public class CredentialHolderTests
     {
-        private const string Anna = "b21afb03-ba05-4daf-b2d0-15d982773abc";
-        private const string John = "7a42279a-9318-44ae-95a9-d9ccf7a2a559";
-        private const string Eva = "5ab25e06-23f7-4a76-9a7e-50a97ed1c9d6";
-        private const string Peter = "14139159-29af-4d12-9c77-7b49a9ea9af0";
         private readonly DeviceServerFixture _server;
 
         public CredentialHolderTests(DeviceServerFixture server)

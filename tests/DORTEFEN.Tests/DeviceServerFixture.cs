@@ -19,6 +19,10 @@ namespace DORTEFEN.Tests
     /// </summary>
     public sealed class DeviceServerFixture : IDisposable
     {
+        /// <summary>Users of site.json.</summary>
+        public const string Anna = "b21afb03-ba05-4daf-b2d0-15d982773abc", John = "7a42279a-9318-44ae-95a9-d9ccf7a2a559",
+            Eva = "5ab25e06-23f7-4a76-9a7e-50a97ed1c9d6", Peter = "14139159-29af-4d12-9c77-7b49a9ea9af0";
+
         private readonly Process _process;
         private readonly string _original;
 

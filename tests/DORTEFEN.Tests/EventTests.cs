@@ -9,14 +9,13 @@ using DORTEFEN.Units;
 using VideoOS.Platform.AccessControl.Elements;
 using VideoOS.Platform.AccessControl.Plugin;
 using Xunit;
+using static DORTEFEN.Tests.DeviceServerFixture;
 
 namespace DORTEFEN.Tests
 {
     [Collection("DeviceServer")]
     public class EventTests
     {
-        private const string Anna = "b21afb03-ba05-4daf-b2d0-15d982773abc";
-        private const string John = "7a42279a-9318-44ae-95a9-d9ccf7a2a559";
         private readonly DeviceServerFixture _server;
 
         public EventTests(DeviceServerFixture server)
