@@ -22,6 +22,7 @@ namespace DORTEFEN.Managers
         private readonly DORTEFENConnectionManager _connectionManager;
         private ASCServer _ascServer;
         private Dictionary<string, IUnit> _activeConfig;
+        private CancellationTokenSource _fetchCancellation;
 
         internal DORTEFENConfigurationManager(ISystem system, ACConfiguration configuration, DORTEFENConnectionManager connectionManager)
         {
@@ -102,7 +103,9 @@ namespace DORTEFEN.Managers
             logger.TraceCall("");
             // Fetching runs on a background thread so the caller returns at once; progress and the
             // result come back through FireFetchConfigurationStatusChanged.
-            var thread = new Thread(FetchConfig)
+            _fetchCancellation = new CancellationTokenSource();
+            var cancellation = _fetchCancellation.Token;
+            var thread = new Thread(() => FetchConfig(cancellation))
             {
                 Name = "ConfigThread",
                 IsBackground = true
@@ -114,15 +117,17 @@ namespace DORTEFEN.Managers
         public override void CancelFetchConfiguration()
         {
             logger.TraceCall("");
+            _fetchCancellation?.Cancel();
         }
 
-        private void FetchConfig()
+        private void FetchConfig(CancellationToken cancellation)
         {
             try
             {
                 // Reports half-way progress before the server call, which can take a while.
                 FireFetchConfigurationStatusChanged(new ACFetchConfigurationStatusChangedEventArgs(0.5, ""));
                 var deviceConfiguration = GetDoors();
+                cancellation.ThrowIfCancellationRequested();
                 if (deviceConfiguration == null)
                 {
                     throw new ACConfigurationException("Getting devices failed!");

@@ -14,7 +14,7 @@ namespace Host
     {
         static ACConfiguration _fetched;
         static ACConfiguration _applied;
-        static readonly AutoResetEvent FetchEnded = new AutoResetEvent(false);
+        static readonly ManualResetEvent FetchEnded = new ManualResetEvent(true);
 
         static int Main(string[] args)
         {
@@ -47,7 +47,7 @@ namespace Host
                 Console.WriteLine($"External command {command.DisplayName}: {command.UriToCall}");
             Listen(system);
 
-            Console.WriteLine("Commands: fetch, apply, connect, disconnect, states, command UNIT CMD, search TEXT [LIMIT], holder ID, close");
+            Console.WriteLine("Commands: fetch, cancel, apply, connect, disconnect, states, command UNIT CMD, search TEXT [LIMIT], holder ID, close");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -66,6 +66,7 @@ namespace Host
                 }
                 break;
             }
+            FetchEnded.WaitOne(TimeSpan.FromSeconds(60));
             system.Close();
             plugin.Close();
             definition.Close();
@@ -76,11 +77,17 @@ namespace Host
         /// <summary>Runs one typed command; false when the host is to close.</summary>
         static bool Run(ACSystem system, string[] words)
         {
+            // A fetch runs on while cancel can be typed; every other command waits for it to end.
+            if (words[0] != "fetch" && words[0] != "cancel")
+                FetchEnded.WaitOne(TimeSpan.FromSeconds(60));
             switch (words[0])
             {
                 case "fetch":
+                    FetchEnded.Reset();
                     system.ConfigurationManager.StartFetchConfiguration();
-                    FetchEnded.WaitOne(TimeSpan.FromSeconds(60));
+                    break;
+                case "cancel":
+                    system.ConfigurationManager.CancelFetchConfiguration();
                     break;
                 case "apply":
                     system.ConfigurationManager.ApplyConfiguration(_fetched);

@@ -80,6 +80,15 @@ namespace DORTEFEN.Tests
         }
 
         [Fact]
+        public void Fetch_CanceledAtOnceEndsCanceledWithoutConfiguration()
+        {
+            var statuses = DeviceServerFixture.Fetch(_server.CreateSystem(), cancel: true);
+
+            Assert.Equal("Canceled fetching configuration", statuses.Last().ErrorMessage);
+            Assert.All(statuses, status => Assert.Null(status.Configuration));
+        }
+
+        [Fact]
         public void Apply_MakesTheUnitsAndReconnectsALiveConnection()
         {
             var states = new ConcurrentQueue<ACState>();

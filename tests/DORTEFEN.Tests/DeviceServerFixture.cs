@@ -86,11 +86,13 @@ namespace DORTEFEN.Tests
         }
 
         /// <summary>Fetches the configuration and gives every status the fetch reported.</summary>
-        public static List<ACFetchConfigurationStatusChangedEventArgs> Fetch(ACSystem system)
+        public static List<ACFetchConfigurationStatusChangedEventArgs> Fetch(ACSystem system, bool cancel = false)
         {
             var statuses = new BlockingCollection<ACFetchConfigurationStatusChangedEventArgs>();
             system.ConfigurationManager.FetchConfigurationStatusChanged += (sender, e) => statuses.Add(e);
             system.ConfigurationManager.StartFetchConfiguration();
+            if (cancel)
+                system.ConfigurationManager.CancelFetchConfiguration();
             var result = new List<ACFetchConfigurationStatusChangedEventArgs>();
             while (statuses.TryTake(out var status, TimeSpan.FromSeconds(30)))
             {
