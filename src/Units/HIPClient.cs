@@ -791,7 +791,7 @@ namespace DORTEFEN.Units
                 return new ACCommandResult(true);
             }
             LogError($"Fail to call command Lockdown (action: {action}, ap: {ap}) on unit {_id}, HIP return error: {resp?.Error?.Code} {resp?.Error?.Description}");
-            return FailResult();
+            return FailResult(action);
         }
 
         private ACCommandResult CallSwitchControl(HIPSwitchControlAction action)
@@ -804,18 +804,18 @@ namespace DORTEFEN.Units
             LogError($"Fail to call switch control (action: {action}, switch: {_lockSwitch}) on unit {_id}, HIP return error: {resp?.Error?.Code} {resp?.Error?.Description}");
             if(resp.Error?.Code == HIPErrorCode.HTTP_API_ERROR_PROCESSING)
             {
-                return new ACCommandResult(false, StringResources.Command_Error_State);
+                return new ACCommandResult(false, string.Format(StringResources.Command_Error_State, _name, SwitchState));
             }
-            return FailResult();
+            return FailResult(action.ToString().ToLower());
         }
 
-        private ACCommandResult FailResult()
+        private ACCommandResult FailResult(string action)
         {
             if (!IsCorrectVersion)
             {
-                return new ACCommandResult(false, StringResources.Command_Error_FailWithMismatchVersion);
+                return new ACCommandResult(false, string.Format(StringResources.Command_Error_FailWithMismatchVersion, action, _name));
             }
-            return new ACCommandResult(false, StringResources.Command_Error_Fail);
+            return new ACCommandResult(false, string.Format(StringResources.Command_Error_Fail, action, _name));
         }
         #endregion
 

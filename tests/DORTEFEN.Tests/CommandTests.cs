@@ -111,8 +111,9 @@ namespace DORTEFEN.Tests
         [Fact]
         public void Commands_RefusedFireNoEvent()
         {
+            var states = new ConcurrentQueue<ACState>();
             var events = new ConcurrentQueue<ACEvent>();
-            var system = _server.Connect(events: events);
+            var system = _server.Connect(states, events);
             try
             {
                 string Refusal(string unit, string command)
@@ -128,7 +129,8 @@ namespace DORTEFEN.Tests
                 Assert.Equal("Communication fail", Refusal("_D54-0005", "CmdDoorTrigger"));
                 Assert.True(system.CommandManager.ExecuteCommand("_D54-0003", "CmdDoorTrigger").Executed);
                 Assert.True(events.TryDequeue(out _));
-                Assert.Equal("Door with name {0} currently holds {1} state, waiting until process completes", Refusal("_D54-0003", "CmdDoorTrigger"));
+                WaitForState(states, "_D54-0003", "DoorUnlock");
+                Assert.Equal("Door with name Gate currently holds Active state, waiting until process completes", Refusal("_D54-0003", "CmdDoorTrigger"));
                 Assert.Empty(events);
             }
             finally
@@ -143,7 +145,7 @@ namespace DORTEFEN.Tests
             {
                 var lockdown = mismatched.CommandManager.ExecuteCommand("_D54-0001", "CmdDoorLockdown");
                 Assert.False(lockdown.Executed);
-                Assert.Equal("Failed to perform action {0} on door {1}. Please ensure your plugin version matches your milestone version", lockdown.ErrorMessage);
+                Assert.Equal("Failed to perform action lock on door Main entrance. Please ensure your plugin version matches your milestone version", lockdown.ErrorMessage);
                 Assert.Empty(events);
             }
             finally
