@@ -30,7 +30,6 @@ namespace DORTEFEN.Units
             _insertVersionHeaders = insertVersionHeaders;
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-             ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((s, c, ch, e) => true);
         }
 
         public HttpWebResponse Get(string endpoint, Cookie cookie)
@@ -99,6 +98,9 @@ namespace DORTEFEN.Units
             {
                 request.Credentials = _networkCredential;
             }
+            // The server and the intercoms present their own self-signed certificates; they are
+            // accepted on this client's requests only, not for the whole process.
+            request.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((s, c, ch, e) => true);
             request.CookieContainer = new CookieContainer();
             request.ContentType = "application/json";
             request.Method = method;

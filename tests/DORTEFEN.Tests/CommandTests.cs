@@ -23,14 +23,14 @@ namespace DORTEFEN.Tests
         private static JToken Device(int sitePort, string password, string path)
         {
             var address = $"https://127.0.0.1:{sitePort + 1000}";
-            var login = (HttpWebRequest)WebRequest.Create(address + "/ajax?sid=");
+            var login = DeviceServerFixture.Request(address + "/ajax?sid=");
             login.Method = "POST";
             var body = Encoding.UTF8.GetBytes($"[{{\"command\":\"system.login\",\"user\":\"api\",\"password\":\"{password}\"}}]");
             login.GetRequestStream().Write(body, 0, body.Length);
             string sid;
             using (var reader = new StreamReader(login.GetResponse().GetResponseStream()))
                 sid = (string)JArray.Parse(reader.ReadToEnd())[0]["sid"];
-            using (var reader = new StreamReader(WebRequest.Create($"{address}/api/{path}?sid={sid}").GetResponse().GetResponseStream()))
+            using (var reader = new StreamReader(DeviceServerFixture.Request($"{address}/api/{path}?sid={sid}").GetResponse().GetResponseStream()))
                 return JObject.Parse(reader.ReadToEnd())["result"];
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
 using DORTEFEN.Common;
 using DORTEFEN.Plugin;
 using DORTEFEN.Units;
@@ -63,6 +64,8 @@ namespace DORTEFEN.Tests
             var server = statuses.Last().Configuration.ACServer;
             Assert.Equal("ASCServerID", server.Id);
             Assert.Equal("Access Commander Server on 127.0.0.1", server.Name);
+            // The self-signed certificates are taken on the plug-in's own requests alone.
+            Assert.Null(ServicePointManager.ServerCertificateValidationCallback);
         }
 
         [Fact]

@@ -45,7 +45,6 @@ namespace DORTEFEN.Tests
                 RedirectStandardOutput = true
             });
             _process.BeginOutputReadLine();
-            ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             var ports = site["devices"].Where(d => d["Offline"] == null).Select(d => (int)d["Port"]).Concat(new[] { ServerPort });
             Wait(() => ports.All(Listening), TimeSpan.FromSeconds(60));
         }
@@ -65,11 +64,19 @@ namespace DORTEFEN.Tests
         /// <summary>Makes the intercom of the given site port raise an event.</summary>
         public void Raise(int sitePort, string name, object parameters)
         {
-            var request = (HttpWebRequest)WebRequest.Create($"https://127.0.0.1:{sitePort + 1000}/stub/events");
+            var request = Request($"https://127.0.0.1:{sitePort + 1000}/stub/events");
             request.Method = "POST";
             using (var writer = new StreamWriter(request.GetRequestStream()))
                 writer.Write(new JObject { ["event"] = name, ["params"] = JObject.FromObject(parameters) }.ToString());
             request.GetResponse().Close();
+        }
+
+        /// <summary>A request of the tests' own that takes the stand-in's self-signed certificate.</summary>
+        public static HttpWebRequest Request(string address)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(address);
+            request.ServerCertificateValidationCallback = (s, c, ch, e) => true;
+            return request;
         }
 
         /// <summary>The plug-in's system as the host makes it: settings set, nothing fetched yet.</summary>
