@@ -152,7 +152,7 @@ namespace DORTEFEN.Units
                 loginRetry++;
                 try
                 {
-                    string request = $"[{{\"command\":\"system.login\",\"user\":\"{_login}\",\"password\":\"{Common.Magic.Decrypt(_password)}\"}}]";
+                    string request = JsonConvert.SerializeObject(new[] { new { command = "system.login", user = _login, password = Common.Magic.Decrypt(_password) } });
                     JArray res = _client.PostRaw("/ajax?sid=", request);
                     if ((string)res[0]["status"] != "ok")
                         throw new Exception("Login failed!");

@@ -25,7 +25,7 @@ namespace DORTEFEN.Tests
             var address = $"https://127.0.0.1:{sitePort + 1000}";
             var login = DeviceServerFixture.Request(address + "/ajax?sid=");
             login.Method = "POST";
-            var body = Encoding.UTF8.GetBytes($"[{{\"command\":\"system.login\",\"user\":\"api\",\"password\":\"{password}\"}}]");
+            var body = Encoding.UTF8.GetBytes(new JArray(new JObject { ["command"] = "system.login", ["user"] = "api", ["password"] = password }).ToString());
             login.GetRequestStream().Write(body, 0, body.Length);
             string sid;
             using (var reader = new StreamReader(login.GetResponse().GetResponseStream()))
@@ -152,7 +152,7 @@ namespace DORTEFEN.Tests
             {
                 mismatched.ConnectionManager.Disconnect();
             }
-            DeviceServerFixture.Wait(() => !(bool)Device(44303, "uni-pass", "switch/status")["switches"][0]["active"]);
+            DeviceServerFixture.Wait(() => !(bool)Device(44303, "uni\"pass", "switch/status")["switches"][0]["active"]);
         }
     }
 }

@@ -44,6 +44,7 @@ namespace DORTEFEN.Tests
             Assert.Equal("ServerConnected ServerConnected", last["ASCServerID"]);
             Assert.Equal("DoorClosed DoorClosed", last["_D54-0001"]);
             Assert.Equal("DoorFault DoorError", last["_D54-0002"]);
+            // The Gate's password holds a quote (site.json).
             Assert.Equal("DoorOk DoorClosedWithoutSensor", last["_D54-0003"]);
             Assert.Equal("DoorFault DoorError", last["_D54-0005"]);
         }
