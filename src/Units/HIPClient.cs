@@ -197,6 +197,8 @@ namespace DORTEFEN.Units
             }
             catch (Exception ex)
             {
+                // The next Init logs in again rather than reuse the session of a failed one.
+                _isConnected = false;
                 ReportState(DoorPhysicalState.Fault);
                 LogException(ex);
             }
