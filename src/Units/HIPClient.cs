@@ -434,6 +434,9 @@ namespace DORTEFEN.Units
 
             void ReInit()
             {
+                // A pull answered after Dispose must not connect the client again.
+                if (_disposing)
+                    return;
                 _isConnected = false;
                 Init();
             }

@@ -101,14 +101,22 @@ namespace DORTEFEN.Tests
             var states = new ConcurrentQueue<ACState>();
             var events = new ConcurrentQueue<ACEvent>();
             var system = _server.Connect(states, events);
+            DeviceServerFixture.Wait(() => ((ISystem)system).CredentialHolderManager.GetHolders().Any());
 
-            system.ConnectionManager.Disconnect();
+            // The intercoms' pulls still wait for their answers when the clients are disposed.
+            using (_server.Pause())
+            {
+                Thread.Sleep(1000);
+                system.ConnectionManager.Disconnect();
+            }
 
             Assert.Equal("ServerConnectionFailed ServerDisconnected", Describe(states.Last()));
             Assert.Equal("ServerConnectionFailed", system.StateManager.GetStates(new[] { "ASCServerID" }).Single().StateTypeIds.Single());
+            Thread.Sleep(1000);
             _server.Raise(44301, "TamperSwitchActivated", new { state = "in" });
             Thread.Sleep(1500);
             Assert.Empty(events);
+            Assert.Equal("DoorClosed DoorClosed", Describe(system.StateManager.GetStates(new[] { "_D54-0001" }).Single()));
             Assert.False(((ISystem)system).ConnectionManager.IsConnected);
 
             var doorStates = states.Count(s => s.OperationableInstanceId == "_D54-0001");

@@ -61,6 +61,13 @@ namespace DORTEFEN.Tests
             return new Restore(() => File.WriteAllText(SitePath, _original));
         }
 
+        /// <summary>Stops the stand-in until the result is disposed, so requests wait for their answers.</summary>
+        public IDisposable Pause()
+        {
+            Process.Start("kill", $"-STOP {_process.Id}").WaitForExit();
+            return new Restore(() => Process.Start("kill", $"-CONT {_process.Id}").WaitForExit());
+        }
+
         /// <summary>Makes the intercom of the given site port raise an event.</summary>
         public void Raise(int sitePort, string name, object parameters)
         {
