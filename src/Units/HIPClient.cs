@@ -190,6 +190,7 @@ namespace DORTEFEN.Units
                 LoadLockdownStatus();
                 LoadSwitchBlockedStatus();
                 StatusChanged?.Invoke(this);
+                _eventTimer?.Dispose();
                 _eventTimer = new Timer(500);
                 _eventTimer.AutoReset = false;
                 _eventTimer.Elapsed += _eventTimer_Elapsed;
