@@ -58,7 +58,7 @@ namespace DORTEFEN.Units
                 if (!ApEnabled[0] && !ApEnabled[1]) return DoorLockdownState.Off; // none of AP is enabled -> lockdown switch does not do anything
                 else if (ApEnabled[0] ^ ApEnabled[1]) // just one is enabled, make a sense of the state by only considering the enabled one
                 {
-                    return LockdownStateAp[0] == DoorLockdownState.On || LockdownStateAp[1] == DoorLockdownState.On ? DoorLockdownState.On : DoorLockdownState.Off;  // do not recognize Unknown
+                    return LockdownStateAp[ApEnabled[0] ? 0 : 1] == DoorLockdownState.On ? DoorLockdownState.On : DoorLockdownState.Off;  // do not recognize Unknown
                 }
                 else // both are enabled, we will return lockdown state just if both are in lockdown state
                 {
