@@ -59,7 +59,10 @@ namespace DORTEFEN.Units
             catch
             {
                 if (_connectionTries == 3)
+                {
+                    _connectionTries = 0;
                     throw;
+                }
                 _isConnected = false;
                 _connectionTries++; //try one more time
                 Connect();
