@@ -79,8 +79,9 @@ namespace DORTEFEN.Units
             HttpWebResponse response = this._webClient.Get("/api/v2/devices/?filter={$or:[{IsSupportedFirmware:{$eq:true}},{IsAllowedFirmware:{$eq:true}}]}" + apiFields, this._cookie);
             acVersion = ExtractVersion(response);
 
-            var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-            ASCGetDevice getDevice = JsonConvert.DeserializeObject<ASCGetDevice>(sr.ReadToEnd());
+            ASCGetDevice getDevice;
+            using (var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                getDevice = JsonConvert.DeserializeObject<ASCGetDevice>(sr.ReadToEnd());
             response.Close();
 
             return getDevice.Data;
@@ -109,8 +110,9 @@ namespace DORTEFEN.Units
             Connect();
             HttpWebResponse response = this._webClient.Get("/api/v2/users", this._cookie);
             
-            var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-            ASCGetUsers getUsers = JsonConvert.DeserializeObject<ASCGetUsers>(sr.ReadToEnd());
+            ASCGetUsers getUsers;
+            using (var sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
+                getUsers = JsonConvert.DeserializeObject<ASCGetUsers>(sr.ReadToEnd());
             response.Close();
 
             return getUsers.Data;
