@@ -217,11 +217,19 @@ namespace DORTEFEN.Managers
         {
             logger.TraceCall();
 
-            // This stops the timer but does not wait for a refresh already running, and the users
-            // and the cache are cleared without taking the lock.
+            // This stops the timer; a refresh already running ends before the users and the cache
+            // are cleared under the write lock.
             _refreshTimer.Stop();
-            _activeUsers.Clear();
-            _credentialCache.Clear();
+            _credentialCacheLock.EnterWriteLock();
+            try
+            {
+                _activeUsers.Clear();
+                _credentialCache.Clear();
+            }
+            finally
+            {
+                _credentialCacheLock.ExitWriteLock();
+            }
         }
 
         public List<ACCredentialHolder> GetHolders()
