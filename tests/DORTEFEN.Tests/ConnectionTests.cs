@@ -101,6 +101,7 @@ namespace DORTEFEN.Tests
             var states = new ConcurrentQueue<ACState>();
             var events = new ConcurrentQueue<ACEvent>();
             var system = _server.Connect(states, events);
+            // The users are in first: Disconnect waits for a running user fetch, which the pause would hold.
             DeviceServerFixture.Wait(() => ((ISystem)system).CredentialHolderManager.GetHolders().Any());
 
             // The intercoms' pulls still wait for their answers when the clients are disposed.
