@@ -477,35 +477,35 @@ namespace DORTEFEN.Units
             switch (ev.Type)
             {
                 case (HIPLogEventType.CodeEntered):
-                    var paramsCodeEntered = ((JToken)tokenObj).ToObject<ParamsCodeEntered>();
+                    var paramsCodeEntered = tokenObj.ToObject<ParamsCodeEntered>();
                     if (!paramsCodeEntered.Valid)
                     {
                         EventOccurred?.Invoke(HIPInternalEvent.AccessDenied, this, paramsCodeEntered);
                     }
                     break;
                 case (HIPLogEventType.CardEntered):
-                    var paramsCardEntered = ((JToken)tokenObj).ToObject<ParamsCardEntered>();
+                    var paramsCardEntered = tokenObj.ToObject<ParamsCardEntered>();
                     if (!paramsCardEntered.Valid)
                     {
                         EventOccurred?.Invoke(HIPInternalEvent.AccessDenied, this, paramsCardEntered);
                     }
                     break;
                 case (HIPLogEventType.FingerEntered):
-                    var paramsFingerEntered = ((JToken)tokenObj).ToObject<ParamsFingerEntered>();
+                    var paramsFingerEntered = tokenObj.ToObject<ParamsFingerEntered>();
                     if (!paramsFingerEntered.Valid)
                     {
                         EventOccurred?.Invoke(HIPInternalEvent.AccessDenied, this, paramsFingerEntered);
                     }
                     break;
                 case (HIPLogEventType.MobKeyEntered):
-                    var paramsMobKeyEntered = ((JToken)tokenObj).ToObject<ParamsMobKeyEntered>();
+                    var paramsMobKeyEntered = tokenObj.ToObject<ParamsMobKeyEntered>();
                     if (!paramsMobKeyEntered.Valid)
                     {
                         EventOccurred?.Invoke(HIPInternalEvent.AccessDenied, this, paramsMobKeyEntered);
                     }
                     break;
                 case (HIPLogEventType.LicensePlateRecognized):
-                    var paramsLicensePlateRecognized = ((JToken)tokenObj).ToObject<ParamsLicensePlateRecognized>();
+                    var paramsLicensePlateRecognized = tokenObj.ToObject<ParamsLicensePlateRecognized>();
                     if (!string.IsNullOrEmpty(paramsLicensePlateRecognized.Uuid))
                     {
                         // add to the queue to include licence plate to the following UserAthenticated event
@@ -518,17 +518,17 @@ namespace DORTEFEN.Units
                     }
                     break;
                 case (HIPLogEventType.UserAuthenticated):
-                    var paramsUserAuthenticated = ((JToken)tokenObj).ToObject<ParamsUserAuthenticated>();
+                    var paramsUserAuthenticated = tokenObj.ToObject<ParamsUserAuthenticated>();
                     FillLicensePlate(paramsUserAuthenticated);
                     EventOccurred?.Invoke(HIPInternalEvent.AccessGranted, this, paramsUserAuthenticated);
                     break;
                 case (HIPLogEventType.UserRejected):
-                    var paramsUserRejected = ((JToken)tokenObj).ToObject<ParamsUserRejected>();
+                    var paramsUserRejected = tokenObj.ToObject<ParamsUserRejected>();
                     FillLicensePlate(paramsUserRejected);
                     EventOccurred?.Invoke(HIPInternalEvent.AccessDenied, this, paramsUserRejected);
                     break;
                 case (HIPLogEventType.DoorOpenTooLong):
-                    var paramsDoorOpenTooLong = ((JToken)tokenObj).ToObject<ParamsDoorOpenTooLong>();
+                    var paramsDoorOpenTooLong = tokenObj.ToObject<ParamsDoorOpenTooLong>();
                     if (paramsDoorOpenTooLong.State)
                     {
                         AlarmState = DoorAlarmState.DoorOpenTooLong;
@@ -542,7 +542,7 @@ namespace DORTEFEN.Units
                     StatusChanged?.Invoke(this);
                     break;
                 case (HIPLogEventType.UnauthorizedDoorOpen):
-                    var paramsUnauthorizedDoorOpen = ((JToken)tokenObj).ToObject<ParamsUnauthorizedDoorOpen>();
+                    var paramsUnauthorizedDoorOpen = tokenObj.ToObject<ParamsUnauthorizedDoorOpen>();
                     if (paramsUnauthorizedDoorOpen.State)
                     {
                         AlarmState = DoorAlarmState.DoorForcedOpen;
@@ -556,7 +556,7 @@ namespace DORTEFEN.Units
                     StatusChanged?.Invoke(this);
                     break;
                 case (HIPLogEventType.TamperSwitchActivated):
-                    var paramsTamperSwitchActivated = ((JToken)tokenObj).ToObject<ParamsTamperSwitchActivated>();
+                    var paramsTamperSwitchActivated = tokenObj.ToObject<ParamsTamperSwitchActivated>();
                     if (paramsTamperSwitchActivated.State)
                     {
                         AlarmState = DoorAlarmState.TamperSwitchActivated;
@@ -570,7 +570,7 @@ namespace DORTEFEN.Units
                     StatusChanged?.Invoke(this);
                     break;
                 case (HIPLogEventType.DoorStateChanged):
-                    var paramsDoorStateChanged = ((JToken)tokenObj).ToObject<ParamsDoorStateChanged>();
+                    var paramsDoorStateChanged = tokenObj.ToObject<ParamsDoorStateChanged>();
                     if (paramsDoorStateChanged.State == "opened")
                     {
                         State = DoorPhysicalState.Open;
@@ -584,13 +584,13 @@ namespace DORTEFEN.Units
                     StatusChanged?.Invoke(this);
                     break;
                 case (HIPLogEventType.ApLockStateChanged):
-                    var paramsApLockStateChanged = ((JToken) tokenObj).ToObject<ParamsApLockStateChanged>();
+                    var paramsApLockStateChanged = tokenObj.ToObject<ParamsApLockStateChanged>();
                     var previousLockdown = LockdownState;
                     LockdownStateAp[paramsApLockStateChanged.Ap] = paramsApLockStateChanged.State ? DoorLockdownState.On : DoorLockdownState.Off;
                     if (LockdownState != previousLockdown) StatusChanged?.Invoke(this);
                     break;
                 case (HIPLogEventType.SwitchStateChanged):
-                    var paramsSwitchStateChanged = ((JToken) tokenObj).ToObject<ParamsSwitchStateChanged>();
+                    var paramsSwitchStateChanged = tokenObj.ToObject<ParamsSwitchStateChanged>();
                     if (paramsSwitchStateChanged.Switch == _lockSwitch)
                     {
                         SwitchState = paramsSwitchStateChanged.State ? DoorSwitchState.Active : DoorSwitchState.Inactive;
@@ -598,7 +598,7 @@ namespace DORTEFEN.Units
                     }
                     break;
                 case (HIPLogEventType.SwitchOperationChanged):
-                    var paramsSwitchOperationChanged = ((JToken) tokenObj).ToObject<ParamsSwitchOperationChanged>();
+                    var paramsSwitchOperationChanged = tokenObj.ToObject<ParamsSwitchOperationChanged>();
                     if (paramsSwitchOperationChanged.Switch == _lockSwitch)
                     {
                         if (paramsSwitchOperationChanged.Locked != null)
@@ -613,7 +613,7 @@ namespace DORTEFEN.Units
                     }
                     break;
                 case (HIPLogEventType.SwitchesBlocked):
-                    var paramsSwitchesBlocked = ((JToken)tokenObj).ToObject<ParamsSwitchesBlocked>();
+                    var paramsSwitchesBlocked = tokenObj.ToObject<ParamsSwitchesBlocked>();
                     SwitchBlockedState = paramsSwitchesBlocked.State ? DoorSwitchBlockedState.Active : DoorSwitchBlockedState.Inactive;
                     StatusChanged?.Invoke(this);
                     break;
