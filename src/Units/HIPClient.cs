@@ -265,14 +265,14 @@ namespace DORTEFEN.Units
                 return;
             }
 
-            var d1 = doorConfig.Result.Doors.First();
+            var door = doorConfig.Result.Doors.First();
 
-            _lockSwitch = d1.Lock.Switch;
+            _lockSwitch = door.Lock.Switch;
 
-            if (!string.IsNullOrEmpty(d1.Sensor?.InputPort))
+            if (!string.IsNullOrEmpty(door.Sensor?.InputPort))
             {
-                _doorSensorPort = d1.Sensor.InputPort;
-                _doorSensorInverted = d1.Sensor.Inverted;
+                _doorSensorPort = door.Sensor.InputPort;
+                _doorSensorInverted = door.Sensor.Inverted;
                 DoorSensor = DoorSensorState.Available;
             }
             else
@@ -328,22 +328,22 @@ namespace DORTEFEN.Units
                 LogError(errorInfo);
                 return;
             }
-            var hip = res.Result.Switches?.FirstOrDefault(x => x.Id == _lockSwitch);
-            if (hip == null)
+            var lockSwitch = res.Result.Switches?.FirstOrDefault(x => x.Id == _lockSwitch);
+            if (lockSwitch == null)
             {
                 logger.Debug($"Unable to load switch state for {_id}, switch no. {_lockSwitch} not found");
                 return;
             }
-            SwitchState = hip.Active ? DoorSwitchState.Active : DoorSwitchState.Inactive;
+            SwitchState = lockSwitch.Active ? DoorSwitchState.Active : DoorSwitchState.Inactive;
 
-            if (hip.Locked != null)
+            if (lockSwitch.Locked != null)
             {
-                LockdownState = hip.Locked.Value ? DoorLockdownState.On : DoorLockdownState.Off;
+                LockdownState = lockSwitch.Locked.Value ? DoorLockdownState.On : DoorLockdownState.Off;
             }
 
-            if (hip.Held != null)
+            if (lockSwitch.Held != null)
             {
-                HoldState = hip.Held.Value ? DoorHoldState.On : DoorHoldState.Off;
+                HoldState = lockSwitch.Held.Value ? DoorHoldState.On : DoorHoldState.Off;
             }
         }
         #endregion
@@ -396,8 +396,8 @@ namespace DORTEFEN.Units
             {
                 throw new Exception("No events are supported.");
             }
-            var subscriveRequest = _client.Get<HIPGetLogSubscribe>("/api/log/subscribe?filter={0}&include=new&duration=60&sid={1}", string.Join(",", eventsToSubscribe), _sid);
-            _subscribeId = subscriveRequest.Result.Id;
+            var subscribeRequest = _client.Get<HIPGetLogSubscribe>("/api/log/subscribe?filter={0}&include=new&duration=60&sid={1}", string.Join(",", eventsToSubscribe), _sid);
+            _subscribeId = subscribeRequest.Result.Id;
         }
 
         private static IEnumerable<string> RequiredEvents()
