@@ -66,13 +66,13 @@ namespace DORTEFEN.Managers
                 // and flags more available.
                 var resultList = _credentialCache.Values.Where(user => searchStrings.All(s => user.Name.ToUpperInvariant().Contains(s))).Take(searchLimit + 1).Select(ch => new ACCredentialHolderSearchResult(ch.Id, ch.Name, ch.CredentialHolderRoles)).ToList();
 
-                var rootResultsAvailable = resultList.Count == searchLimit + 1;
-                if (rootResultsAvailable)
+                var moreResultsAvailable = resultList.Count == searchLimit + 1;
+                if (moreResultsAvailable)
                 {
                     resultList.RemoveAt(resultList.Count - 1);
                 }
 
-                return new ACCredentialHolderSearchResults(resultList.ToArray(), rootResultsAvailable);
+                return new ACCredentialHolderSearchResults(resultList.ToArray(), moreResultsAvailable);
             }
             finally
             {
