@@ -283,6 +283,6 @@ namespace DORTEFEN.Managers
 
         internal string Password { get; set; }
 
-        internal ASCServer ACSServer => _ascServer;
+        internal ASCServer ASCServer => _ascServer;
     }
 }

@@ -71,17 +71,17 @@ namespace DORTEFEN.Managers
         /// </summary>
         internal void SetServerOffline()
         {
-            _system.ConfigurationManager.ACSServer.Connected = false;
+            _system.ConfigurationManager.ASCServer.Connected = false;
             var serverOfflineList = new List<ACState>();
-            serverOfflineList.Add(_system.ConfigurationManager.ACSServer.Status);
+            serverOfflineList.Add(_system.ConfigurationManager.ASCServer.Status);
             FireStatesChanged(serverOfflineList);
         }
 
         internal void SetServerOnline()
         {
-            _system.ConfigurationManager.ACSServer.Connected = true;
+            _system.ConfigurationManager.ASCServer.Connected = true;
             var serverOnlineList = new List<ACState>();
-            serverOnlineList.Add(_system.ConfigurationManager.ACSServer.Status);
+            serverOnlineList.Add(_system.ConfigurationManager.ASCServer.Status);
             FireStatesChanged(serverOnlineList);
         }
 
