@@ -4,8 +4,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Security;
-using System.Security.Cryptography.X509Certificates;
 using VideoOS.Platform.AccessControl.Plugin;
 
 namespace DORTEFEN.Units
@@ -36,7 +34,7 @@ namespace DORTEFEN.Units
         {
             if (!endpoint.Contains("log/pull"))
             {
-                logger.Debug(("Send GET to [" + _address + "] " + endpoint));
+                logger.Debug("Send GET to [" + _address + "] " + endpoint);
             }
 
             HttpWebRequest request = this.CreateRequest(endpoint, "GET");
@@ -60,7 +58,7 @@ namespace DORTEFEN.Units
 
         public WebResponse Post(string endpoint, string payload)
         {
-            logger.Debug(("Send POST to [" + _address + "] " + endpoint));
+            logger.Debug("Send POST to [" + _address + "] " + endpoint);
             HttpWebRequest request = this.CreateRequest(endpoint, "POST");
             request.SetRequestBody(payload);
             return request.GetResponse();
@@ -85,7 +83,7 @@ namespace DORTEFEN.Units
 
         public WebResponse Put(string endpoint, string payload)
         {
-            logger.Debug(("Send PUT to [" + _address + "] " + endpoint));
+            logger.Debug("Send PUT to [" + _address + "] " + endpoint);
             HttpWebRequest request = this.CreateRequest(endpoint, "PUT");
             request.SetRequestBody(payload);
             return request.GetResponse();
@@ -100,7 +98,7 @@ namespace DORTEFEN.Units
             }
             // The server and the intercoms present their own self-signed certificates; they are
             // accepted on this client's requests only, not for the whole process.
-            request.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback)((s, c, ch, e) => true);
+            request.ServerCertificateValidationCallback = (s, c, ch, e) => true;
             request.CookieContainer = new CookieContainer();
             request.ContentType = "application/json";
             request.Method = method;
@@ -114,8 +112,7 @@ namespace DORTEFEN.Units
 
         private Uri GetEndpointAddress(string endpoint)
         {
-            var address = new Uri(Uri.EscapeUriString(string.Format("https://{0}:{1}{2}", this._address, this._port, endpoint)));
-            return address;
+            return new Uri(Uri.EscapeUriString(string.Format("https://{0}:{1}{2}", this._address, this._port, endpoint)));
         }
     }
 }
