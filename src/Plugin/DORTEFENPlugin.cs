@@ -59,7 +59,7 @@ namespace DORTEFEN.Plugin
         /// <summary>
         /// Specify the version of the plugin.
         /// </summary>
-        public override Version Version => new Version("1.5.0.105");
+        public override Version Version => new Version(AssemblyInfo.Version);
 
         /// <summary>
         /// Left empty so only the numeric Version is shown.

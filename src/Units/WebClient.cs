@@ -105,7 +105,7 @@ namespace DORTEFEN.Units
             if (_insertVersionHeaders)
             {
                 request.Headers.Add(CustomHttpVersionHeaders.MilestoneVersion, ACUtil.EventServerVersion?.ToString());
-                request.Headers.Add(CustomHttpVersionHeaders.PluginVersion, "1.5.0.105");
+                request.Headers.Add(CustomHttpVersionHeaders.PluginVersion, AssemblyInfo.Version);
             }
             return request;
         }
