@@ -26,7 +26,7 @@ namespace DORTEFEN
         public override string Name { get { return "BRILEVIO Access Control"; } }
         public override string Manufacturer { get { return "BRILEVIO BRIMETRO a.s."; } }
         public override string VersionString { get { return DORTEFEN.AssemblyInfo.Version; } }
-        public override List<VideoOS.Platform.AccessControl.Plugin.ACPlugin> ACPlugins { get { return _accessControlPlugins; } }
+        public override List<ACPlugin> ACPlugins { get { return _accessControlPlugins; } }
 
         /// <summary>
         /// Each Init call adds one more plugin instance; Close must run between repeated Init calls

@@ -82,7 +82,7 @@ namespace DORTEFEN.Managers
                 // Only WebException is turned into a failed result; any other exception from the
                 // client propagates to the caller.
                 MilestoneLogger.LogError(nameof(DORTEFENCommandManager), $"Call command {commandTypeId} on device {operationableInstanceId} fail: {ex.Message}");
-                return new ACCommandResult(false, $"Communication fail");
+                return new ACCommandResult(false, "Communication fail");
             }
         }
 

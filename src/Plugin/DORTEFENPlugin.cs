@@ -14,7 +14,7 @@ namespace DORTEFEN.Plugin
 {
     // Do not change the GUID, otherwise existing integrations will break.
     // The actual name can be changed, as well as the version (automatic with MIP plugin builder).
-    public class DORTEFENPlugin : VideoOS.Platform.AccessControl.Plugin.ACPlugin
+    public class DORTEFENPlugin : ACPlugin
     {
         /// <summary>
         /// Icon set for doors without a state sensor, one bitmap per size from 8x8 to 64x64; the

@@ -72,7 +72,7 @@ namespace DORTEFEN.Units
             _isConnected = true;
         }
 
-        internal System.Collections.Generic.IEnumerable<Device> GetDevices(out Version acVersion)
+        internal IEnumerable<Device> GetDevices(out Version acVersion)
         {
             Connect();
             var apiFields = ApiFields<Device>();
@@ -105,7 +105,7 @@ namespace DORTEFEN.Units
             return version;
         }
 
-        internal System.Collections.Generic.IEnumerable<User> GetUsers()
+        internal IEnumerable<User> GetUsers()
         {
             Connect();
             HttpWebResponse response = this._webClient.Get("/api/v2/users", this._cookie);
