@@ -5,7 +5,6 @@ using VideoOS.Platform.AccessControl.Plugin;
 using VideoOS.Platform.AccessControl.Elements;
 using DORTEFEN.Plugin;
 using DORTEFEN.Units;
-using System.Net.WebSockets;
 
 namespace DORTEFEN.Managers
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using VideoOS.Platform.AccessControl.Plugin;
 using VideoOS.Platform.AccessControl;
-using System.Net.WebSockets;
 using DORTEFEN.Managers;
 using DORTEFEN.Units;
 

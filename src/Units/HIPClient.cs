@@ -14,7 +14,6 @@ using System.Timers;
 using Newtonsoft.Json.Linq;
 using Timer = System.Timers.Timer;
 using Newtonsoft.Json;
-using System.Security.Cryptography;
 using DORTEFEN.Plugin;
 using DORTEFEN.Resources;
 

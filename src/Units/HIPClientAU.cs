@@ -1,4 +1,3 @@
-using System.Security.Policy;
 using VideoOS.Platform.AccessControl.Elements;
 using VideoOS.Platform.AccessControl.Plugin;
 
