@@ -24,12 +24,10 @@ namespace DORTEFEN.Units
         {
             get
             {
-                ACState status;
                 if (this._connected)
-                    status = new ACState(this._id, new[] { "ServerConnected" }, ACBuiltInIconKeys.ServerConnected, null);
+                    return new ACState(this._id, new[] { "ServerConnected" }, ACBuiltInIconKeys.ServerConnected, null);
                 else
-                    status = new ACState(this._id, new[] { "ServerConnectionFailed" }, ACBuiltInIconKeys.ServerDisconnected, null);
-                return status;
+                    return new ACState(this._id, new[] { "ServerConnectionFailed" }, ACBuiltInIconKeys.ServerDisconnected, null);
             }
         }
 
